@@ -1,0 +1,11 @@
+namespace VpnKnapp.Models;
+
+public enum VpnState
+{
+    Unknown,
+    NotConfigured,
+    Off,
+    Connecting,
+    On,
+    Error,
+}
