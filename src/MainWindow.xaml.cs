@@ -540,7 +540,7 @@ public partial class MainWindow : Window
             string file = await Updater.DownloadAsync(info,
                 new Progress<(double Percent, string Status)>(p =>
                 {
-                    UpdateProgress.Value = p.Percent;
+                    UpdateProgress.Value = p.Percent * 100;
                     UpdateText.Text = p.Status;
                 }),
                 System.Threading.CancellationToken.None);
