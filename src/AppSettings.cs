@@ -24,6 +24,7 @@ public sealed class AppSettings
     public int StatusIntervalMinutes { get; set; } = 5;
     public string? SkippedVersion { get; set; }
     public string UpdateUrl { get; set; } = "";
+    public string RouterCertificate { get; set; } = "";
 
     [JsonInclude]
     private string ProtectedPassword { get; set; } = "";

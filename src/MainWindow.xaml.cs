@@ -460,13 +460,14 @@ public partial class MainWindow : Window
 
         s.Save();
 
+        string? autostartFailed = null;
         try { Autostart.Set(AutostartBox.IsChecked == true); }
-        catch { SaveText.Text = "Sparat, men autostart kunde inte ändras."; }
+        catch { autostartFailed = "Sparat, men autostart kunde inte ändras."; }
 
         // Runs after Save so the polling timer picks up the new interval.
         App.Current.ApplyStatusInterval();
 
-        SaveText.Text = s.IsConfigured ? "Sparat." : "Sparat – lösenord saknas fortfarande.";
+        SaveText.Text = autostartFailed ?? (s.IsConfigured ? "Sparat." : "Sparat – lösenord saknas fortfarande.");
 
         if (s.IsConfigured)
         {

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -26,7 +28,7 @@ public sealed class RouterClient : IDisposable
     /// <summary>Felsökningsinfo (användarnamn och lösenord i profilerna döljs).</summary>
     public StringBuilder Diagnostics { get; } = new();
 
-    public RouterClient(string address)
+    public RouterClient(string address, bool acceptNewCertificate = false)
     {
         _base = NormalizeAddress(address);
         var routerHost = _base.Host;
@@ -35,10 +37,12 @@ public sealed class RouterClient : IDisposable
             CookieContainer = _cookies,
             UseCookies = true,
             AllowAutoRedirect = false,
-            // Routern använder sitt eget (självsignerade) certifikat, så certifikatet
-            // godtas bara för routerns egen värd.
-            ServerCertificateCustomValidationCallback = (req, _, _, _) =>
-                string.Equals(req.RequestUri?.Host, routerHost, StringComparison.OrdinalIgnoreCase),
+            // Routern använder sitt eget (självsignerade) certifikat, så certifikatet godtas bara
+            // för routerns egen värd och bara om det är samma som godkändes första gången.
+            ServerCertificateCustomValidationCallback = (req, cert, _, errors) =>
+                errors == SslPolicyErrors.None ||
+                string.Equals(req.RequestUri?.Host, routerHost, StringComparison.OrdinalIgnoreCase) && cert != null &&
+                TrustCertificate(cert.GetCertHashString(HashAlgorithmName.SHA256), acceptNewCertificate),
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64) VpnKnapp/" + AppInfo.Version);
@@ -46,6 +50,23 @@ public sealed class RouterClient : IDisposable
     }
 
     public void Dispose() => _http.Dispose();
+
+    private bool _certificateChanged;
+
+    /// <summary>Det första certifikatet (eller det som godkänns med Testa) sparas och krävs sedan.</summary>
+    private bool TrustCertificate(string hash, bool acceptNew)
+    {
+        var settings = AppSettings.Current;
+        if (string.Equals(settings.RouterCertificate, hash, StringComparison.OrdinalIgnoreCase)) return true;
+        if (settings.RouterCertificate.Length > 0 && !acceptNew)
+        {
+            _certificateChanged = true;
+            return false;
+        }
+        settings.RouterCertificate = hash;
+        settings.Save();
+        return true;
+    }
 
     public static Uri NormalizeAddress(string address)
     {
@@ -85,6 +106,10 @@ public sealed class RouterClient : IDisposable
         {
             using var resp = await _http.SendAsync(req, ct);
             body = await resp.Content.ReadAsStringAsync(ct);
+        }
+        catch (HttpRequestException) when (_certificateChanged)
+        {
+            throw new RouterException($"Routern på {_base.GetLeftPart(UriPartial.Authority)} visar ett annat certifikat än det som godkändes förut, så VpnKnapp loggar inte in. Har routern fått ett nytt certifikat godkänner du det med Testa under Inställningar.");
         }
         catch (HttpRequestException ex)
         {

@@ -79,11 +79,11 @@ public sealed class VpnController
     public Task<VpnStatus> ToggleAsync(CancellationToken ct = default)
         => SetAsync(Status.State != VpnState.On && Status.State != VpnState.Connecting, ct);
 
-    /// <summary>Kollar att inställningarna fungerar och listar profilerna som finns i routern.</summary>
+    /// <summary>Kollar att inställningarna fungerar, godkänner routerns certifikat och listar profilerna som finns i routern.</summary>
     public static async Task<TestResult> TestAsync(string address, string user, string password,
         CancellationToken ct = default)
     {
-        using var client = new RouterClient(address);
+        using var client = new RouterClient(address, acceptNewCertificate: true);
         try
         {
             await client.LoginAsync(user, password, ct);

@@ -20,6 +20,30 @@ public sealed class RouterJobTests
     }
 
     [Fact]
+    public async Task HttpsRouterIsTrustedOnlyWithTheCertificateFirstAccepted()
+    {
+        using var router = new Router();
+        var settings = AppSettings.Current;
+        settings.RouterCertificate = "";
+        using (var first = new TlsFront(router.Address))
+        {
+            settings.RouterAddress = first.Address;
+            Assert.Equal(VpnState.Off, (await new VpnController().RefreshAsync()).State);
+            Assert.Equal(first.Thumbprint, settings.RouterCertificate);
+        }
+
+        using var other = new TlsFront(router.Address);
+        settings.RouterAddress = other.Address;
+        var refused = await new VpnController().RefreshAsync();
+        Assert.Equal(VpnState.Error, refused.State);
+        Assert.Contains("certifikat", refused.Text);
+
+        await VpnController.TestAsync(other.Address, Router.User, Router.Password);
+        Assert.Equal(other.Thumbprint, settings.RouterCertificate);
+        Assert.Equal(VpnState.Off, (await new VpnController().RefreshAsync()).State);
+    }
+
+    [Fact]
     public async Task TestLoginFallsBackToThePageWhenTheHookWithholdsTheList()
     {
         using var router = new Router(s => s.HookHidesClientList = true);
