@@ -20,6 +20,7 @@ public sealed class RouterClient : IDisposable
     private readonly Uri _base;
     private readonly HttpClient _http;
     private readonly CookieContainer _cookies = new();
+    private bool _certificateChanged;
 
     /// <summary>Senast lästa statussträngen (rå, otolkad).</summary>
     public string LastStatusRaw { get; private set; } = "";
@@ -50,8 +51,6 @@ public sealed class RouterClient : IDisposable
     }
 
     public void Dispose() => _http.Dispose();
-
-    private bool _certificateChanged;
 
     /// <summary>Det första certifikatet (eller det som godkänns med Testa) sparas och krävs sedan.</summary>
     private bool TrustCertificate(string hash, bool acceptNew)
