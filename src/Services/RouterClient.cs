@@ -223,7 +223,7 @@ public sealed class RouterClient : IDisposable
     }
 
     private static bool IsValidEntry(string[] f) =>
-        f.Length > 6 && f[0].Length > 0 && f[5] is "0" or "1" && int.TryParse(f[2], out _) &&
+        f.Length > 6 && f[0].Length > 0 && f[ActiveField] is "0" or "1" && int.TryParse(f[2], out _) &&
         f.All(x => x.All(c => c is >= ' ' and <= '~'));
 
     /// <summary>Om den senast lästa profillistan såg trasig ut.</summary>
@@ -359,7 +359,7 @@ public sealed class RouterClient : IDisposable
             var f = entries[i].Split('>');
             if (!IsValidEntry(f)) continue;
             var server = f[6].Length > 0 ? f[6] : f[2];
-            result.Add(new VpnProfile(i, f[0], f[1], server, f[5] == "1"));
+            result.Add(new VpnProfile(i, f[0], f[1], server, f[ActiveField] == "1"));
         }
         return result;
     }
@@ -482,9 +482,9 @@ public sealed class RouterClient : IDisposable
         if (profile.EntryIndex >= entries.Length)
             throw new RouterException("Profilen finns inte längre i routern.");
         var f = entries[profile.EntryIndex].Split('>');
-        if (f.Length <= 5 || f[0] != profile.Name)
+        if (f.Length <= ActiveField || f[0] != profile.Name)
             throw new RouterException("Profilen har ändrats i routern. Försök igen.");
-        f[5] = on ? "1" : "0";
+        f[ActiveField] = on ? "1" : "0";
         entries[profile.EntryIndex] = string.Join(">", f);
         var newList = string.Join("<", entries);
         if (LooksCorrupt(newList))
