@@ -43,10 +43,10 @@ public sealed class VpnController
     public Task<VpnStatus> SetAsync(bool on, CancellationToken ct = default)
         => RunAsync(async (client, ct2) =>
         {
-            var (profile, gidx, nidx) = await FindProfileAsync(client, ct2);
+            var (profile, clientList, options) = await FindProfileAsync(client, ct2);
             Publish(new VpnStatus(VpnState.Connecting,
                 on ? "Slår på VPN …" : "Slår av VPN …", profile.Name, DateTime.Now));
-            await client.SetActiveAsync(profile, on, gidx, nidx, ct2);
+            await client.SetActiveAsync(profile, on, clientList, options, ct2);
 
             // Roughly 20 rounds: each poll waits 2 seconds before asking, so the first check
             // happens 2 s after the command.
@@ -253,13 +253,13 @@ public sealed class VpnController
     }
 
     /// <summary>
-    /// Hittar profilen vi sköter (valt namn, annars den första) och de "enhetsnummer"/
-    /// "lokalt/fjärrstyrt" den ligger på.
+    /// Hittar profilen vi sköter (valt namn, annars den första) och profillistan och
+    /// inställningslistan den lästes ur.
     /// </summary>
-    private static async Task<(VpnProfile Profile, string GenIdx, string NetIdx)> FindProfileAsync(
+    private static async Task<(VpnProfile Profile, string ClientList, string Options)> FindProfileAsync(
         RouterClient client, CancellationToken ct)
     {
-        var (profiles, gidx, nidx) = await client.GetProfilesAsync(ct);
+        var (profiles, clientList, options) = await client.GetProfilesAsync(ct);
 
         // A damaged profile row stops every operation here, pointing the user to the repair in the
         // settings.
@@ -273,7 +273,7 @@ public sealed class VpnController
         // profile is used.
         var profile = profiles.FirstOrDefault(p => string.Equals(p.Name, preferred, StringComparison.OrdinalIgnoreCase))
                       ?? profiles[0];
-        return (profile, gidx, nidx);
+        return (profile, clientList, options);
     }
 
     private static string RawInfo(RouterClient client, VpnProfile p)
@@ -292,8 +292,8 @@ public sealed class VpnController
         // Profilen är påslagen i routern – läget under visar hur anslutningen går.
         return state switch
         {
-            >= 0 and 1 => new VpnStatus(VpnState.Connecting, "Ansluter …", profile.Name, now),
-            >= 0 and 2 => new VpnStatus(VpnState.On, "VPN är på", profile.Name, now),
+            1          => new VpnStatus(VpnState.Connecting, "Ansluter …", profile.Name, now),
+            2          => new VpnStatus(VpnState.On, "VPN är på", profile.Name, now),
             >= 0       => new VpnStatus(VpnState.Connecting, "Påslaget – väntar på anslutning", profile.Name, now),
             _          => new VpnStatus(VpnState.Error, "VPN är påslaget men kunde inte ansluta", profile.Name, now),
         };
