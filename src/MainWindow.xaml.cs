@@ -101,15 +101,15 @@ public partial class MainWindow : Window
         // Checking NavStatus in XAML raises this handler during InitializeComponent, before the
         // later pages exist, so it returns until every page has been created.
         if (StatusPage is null || SettingsPage is null || AboutPage is null || DevicesPage is null) return;
-        var i = (sender as RadioButton)?.Tag as string;
-        StatusPage.Visibility = i == "Status" ? Visibility.Visible : Visibility.Collapsed;
-        DevicesPage.Visibility = i == "Devices" ? Visibility.Visible : Visibility.Collapsed;
+        var page = (sender as RadioButton)?.Tag as string;
+        StatusPage.Visibility = page == "Status" ? Visibility.Visible : Visibility.Collapsed;
+        DevicesPage.Visibility = page == "Devices" ? Visibility.Visible : Visibility.Collapsed;
 
-        if (i == "Devices" && !_devicesLoaded && AppSettings.Current.IsConfigured)
+        if (page == "Devices" && !_devicesLoaded && AppSettings.Current.IsConfigured)
             _ = LoadDevicesAsync();
 
-        SettingsPage.Visibility = i == "Settings" ? Visibility.Visible : Visibility.Collapsed;
-        AboutPage.Visibility = i == "About" ? Visibility.Visible : Visibility.Collapsed;
+        SettingsPage.Visibility = page == "Settings" ? Visibility.Visible : Visibility.Collapsed;
+        AboutPage.Visibility = page == "About" ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void VersionCard_Click(object sender, MouseButtonEventArgs e) => NavAbout.IsChecked = true;
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         var item = IntervalBox.Items.OfType<ComboBoxItem>()
             .FirstOrDefault(i => (i.Tag as string) == s.StatusIntervalMinutes.ToString());
         // If no item's Tag matches the saved minutes, item 1 is selected, which is "5 minuter".
-        IntervalBox.SelectedItem = item ?? (object)IntervalBox.Items[1];
+        IntervalBox.SelectedItem = item ?? IntervalBox.Items[1];
     }
 
     /// <summary>Password typed in the settings form, or the saved one (never shown).</summary>
@@ -539,9 +539,9 @@ public partial class MainWindow : Window
         try
         {
             string file = await Updater.DownloadAsync(info,
-                new Progress<(double Percent, string Status)>(p =>
+                new Progress<(double Fraction, string Status)>(p =>
                 {
-                    UpdateProgress.Value = p.Percent * 100;
+                    UpdateProgress.Value = p.Fraction * 100;
                     UpdateText.Text = p.Status;
                 }),
                 System.Threading.CancellationToken.None);
